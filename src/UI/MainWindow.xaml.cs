@@ -1,0 +1,73 @@
+using MixSwitchBridge.Services;
+
+namespace MixSwitchBridge.UI;
+
+public sealed class NavItem : ObservableObject
+{
+    public int Index { get; }
+    public string Key { get; }
+    public string Glyph { get; }
+    /// <summary>
+    /// Computed on every read. NavItem does not listen to Loc, so RefreshLanguage must be called
+    /// after a language switch.
+    /// </summary>
+    public string Title => Loc.T(Key);
+
+    private bool _isActive;
+    public bool IsActive
+    {
+        get => _isActive;
+        set => Set(ref _isActive, value);
+    }
+
+    public NavItem(int index, string key, string glyph)
+    {
+        Index = index;
+        Key = key;
+        Glyph = glyph;
+    }
+
+    public void RefreshLanguage() => Raise(nameof(Title));
+}
+
+public sealed class DeviceRow : ObservableObject
+{
+    public string Ip { get; }
+    public DateTime SinceUtc { get; }
+
+    private string _name;
+    public string Name
+    {
+        get => _name;
+        set => Set(ref _name, value);
+    }
+
+    private string _duration = "";
+    public string ConnectedText => Loc.F("connected_for", _duration);
+
+    public DeviceRow(DeviceSnapshot s)
+    {
+        Ip = s.Ip;
+        _name = s.Name;
+        SinceUtc = s.ConnectedSinceUtc;
+        RefreshDuration();
+    }
+
+    public void RefreshDuration()
+    {
+        var delta = DateTime.UtcNow - SinceUtc;
+        // Hours appear only from one hour up and do not wrap at 24. For example, 26 h 5 min 7 s
+        // gives "26:05:07", and 45 min 3 s gives "45:03".
+        _duration = delta.TotalHours >= 1
+            ? $"{(int)delta.TotalHours}:{delta.Minutes:D2}:{delta.Seconds:D2}"
+            : $"{delta.Minutes:D2}:{delta.Seconds:D2}";
+        Raise(nameof(ConnectedText));
+    }
+}
+
+public sealed class ShortcutRow
+{
+    public string Name { get; init; } = "";
+    public string Function { get; init; } = "";
+    public bool Blocked { get; init; }
+}
