@@ -479,6 +479,39 @@ internal static partial class OmtInterop
     public static void Configure(string? path) { lock (InitGate) _configuredPath = path?.Trim().Trim('"') ?? ""; }
 
     /// <summary>
+    /// OMT no tiene función de inicialización: "disponible" significa que libomt se enlaza.
+    /// Un éxito se conserva; tras un fallo no se vuelve a probar hasta pasados 30 s.
+    /// </summary>
+    public static bool IsAvailable
+    {
+        get
+        {
+            lock (InitGate)
+            {
+                if (_available) return true;
+                if (_tried && DateTime.UtcNow < _nextRetryUtc) return false;
+                _tried = true;
+                _nextRetryUtc = DateTime.UtcNow.AddSeconds(30);
+                try
+                {
+                    // Prelink binds the import, which runs the resolver and ResolveLibrary.
+                    Marshal.Prelink(typeof(OmtInterop).GetMethod(nameof(Receive))!);
+                    _loaded = _available = true;
+                }
+                catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException)
+                {
+                    if (!_loggedMissing)
+                    {
+                        _loggedMissing = true;
+                        Log.Info("Runtime OMT no encontrado (libomt.dll + libvmx.dll); se usará captura de ventana");
+                    }
+                }
+                return _available;
+            }
+        }
+    }
+
+    /// <summary>
     /// Carga la primera libomt.dll que exista entre las candidatas (antes, si
     /// está a su lado, libvmx.dll). IntPtr.Zero si no se encuentra ninguna.
     /// </summary>

@@ -221,5 +221,3 @@ public sealed class SecurityService
         public DateTime LockedUntil;
     }
 }
-
-public enum PinResult { Ok, Invalid, LockedOut }

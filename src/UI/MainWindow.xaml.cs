@@ -1,4 +1,7 @@
+using System.ComponentModel;
+using System.Windows;
 using MixSwitchBridge.Services;
+using Application = System.Windows.Application;
 
 namespace MixSwitchBridge.UI;
 
@@ -70,4 +73,49 @@ public sealed class ShortcutRow
     public string Name { get; init; } = "";
     public string Function { get; init; } = "";
     public bool Blocked { get; init; }
+}
+
+public partial class MainWindow : Window
+{
+    private readonly MainViewModel _vm;
+
+    public MainWindow(MainViewModel vm)
+    {
+        InitializeComponent();
+        DataContext = _vm = vm;
+    }
+
+    public void ShowFromTray()
+    {
+        Show();
+        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+        Activate();
+    }
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        base.OnClosing(e);
+        if (App.IsExiting) return;
+        var app = (App)Application.Current;
+        if (_vm.MinimizeToTray)
+        {
+            // El puente sigue funcionando desde la bandeja.
+            e.Cancel = true;
+            Hide();
+            app.Tray?.Notify(Loc.T("notice_tray"));
+        }
+        else app.ExitApp();
+    }
+
+    private static DeviceRow? RowOf(object sender) => (sender as FrameworkElement)?.DataContext as DeviceRow;
+
+    private void ChangeCode_Click(object sender, RoutedEventArgs e) => _vm.ChangeCode();
+    private void Disconnect_Click(object sender, RoutedEventArgs e) { if (RowOf(sender) is { } row) _vm.Disconnect(row); }
+    private void Block_Click(object sender, RoutedEventArgs e) { if (RowOf(sender) is { } row) _vm.Block(row); }
+    private void RefreshShortcuts_Click(object sender, RoutedEventArgs e) => _vm.RefreshShortcuts();
+    private void SaveRules_Click(object sender, RoutedEventArgs e) => _vm.SaveRules();
+    private void ResetRules_Click(object sender, RoutedEventArgs e) => _vm.ResetRules();
+    private void UnblockAll_Click(object sender, RoutedEventArgs e) => _vm.UnblockAll();
+    private async void Firewall_Click(object sender, RoutedEventArgs e) => await _vm.AddFirewallRuleAsync();
+    private void OpenLog_Click(object sender, RoutedEventArgs e) => _vm.OpenLog();
 }
