@@ -172,7 +172,12 @@ internal sealed class TestBridge : IAsyncDisposable
         {
             Store = store, Security = security, Registry = registry, Engine = engine, Server = server,
             Monitor = monitor, VMix = vmix,
-            Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{store.Current.BridgePort}/") },
+            // A stream's headers go out with its first frame: a short timeout fails a stream with none.
+            Http = new HttpClient
+            {
+                BaseAddress = new Uri($"http://127.0.0.1:{store.Current.BridgePort}/"),
+                Timeout = TimeSpan.FromSeconds(15),
+            },
         };
         engine.Start();
         monitor.Start();
