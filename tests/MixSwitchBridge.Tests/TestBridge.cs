@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using MixSwitchBridge.Capture;
-using MixSwitchBridge.Models;
 using MixSwitchBridge.Server;
 using MixSwitchBridge.Services;
 using MixSwitchBridge.Stubs;
@@ -141,7 +140,6 @@ internal sealed class TestBridge : IAsyncDisposable
 {
     public required SettingsStore Store { get; init; }
     public required SecurityService Security { get; init; }
-    public required DeviceRegistry Registry { get; init; }
     public required CaptureEngine Engine { get; init; }
     public required BridgeServer Server { get; init; }
     public required VMixMonitor Monitor { get; init; }
@@ -150,14 +148,13 @@ internal sealed class TestBridge : IAsyncDisposable
     public required HttpClient Http { get; init; }
     private readonly CancellationTokenSource _cts = new();
 
-    public static async Task<TestBridge> StartAsync(Action<AppSettings>? configure = null)
+    public static async Task<TestBridge> StartAsync()
     {
         Sender.Reset();
         Sender.WriteMultiView();
         var store = TestEnvironment.FreshStore();
         store.Current.BridgePort = TestEnvironment.FreePort();
         store.Current.VMixPort = TestEnvironment.FreePort();
-        configure?.Invoke(store.Current);
         var vmix = await VMixApiStub.StartAsync(store.Current.VMixPort);
 
         var security = new SecurityService(store);
@@ -170,7 +167,7 @@ internal sealed class TestBridge : IAsyncDisposable
 
         var bridge = new TestBridge
         {
-            Store = store, Security = security, Registry = registry, Engine = engine, Server = server,
+            Store = store, Security = security, Engine = engine, Server = server,
             Monitor = monitor, VMix = vmix,
             // A stream's headers go out with its first frame: a short timeout fails a stream with none.
             Http = new HttpClient
@@ -193,7 +190,7 @@ internal sealed class TestBridge : IAsyncDisposable
         catch (AggregateException) { return false; }
     }
 
-    public HttpRequestMessage Request(string path, string? pin)
+    private HttpRequestMessage Request(string path, string? pin)
     {
         var request = new HttpRequestMessage(HttpMethod.Get, path.TrimStart('/'));
         if (pin is not null) request.Headers.Add("X-MixSwitch-PIN", pin);
