@@ -126,9 +126,9 @@ public sealed class BridgeServer : IAsyncDisposable
 
         var app = builder.Build();
         Configure(app);
-        await app.StartAsync().ConfigureAwait(false);
-        // Set only after a successful start; DisposeAppAsync uses this field to stop the server.
+        // Set before the start, so DisposeAppAsync also stops and disposes an app whose start failed.
         _app = app;
+        await app.StartAsync().ConfigureAwait(false);
     }
 
     private void Configure(WebApplication app)
