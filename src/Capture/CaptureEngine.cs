@@ -433,8 +433,9 @@ public sealed class CaptureEngine : IDisposable
     public void Dispose()
     {
         _cts.Cancel();
-        // The join waits at most 2 s, and Dispose then continues regardless.
-        try { _thread?.Join(2000); } catch { }
+        // The join waits at most 2 s; a capture thread still inside a tick keeps its providers,
+        // bitmaps and encoders, which are then left to the process exit.
+        try { if (_thread != null && !_thread.Join(2000)) return; } catch { }
 
         ReleaseAll(clearCooldowns: true);
         foreach (var provider in _providers.Values) provider.Dispose();
